@@ -1,0 +1,16 @@
+using System.Windows.Forms;
+using RalriLorTecnico;
+using Xunit;
+
+namespace RalriLor.Testes {
+  public class JanelasTestes {
+    [Fact]
+    public void SessoesContaAJanelaDeAtendimentoAberta() {
+      Assert.Equal(0, Janelas.Sessoes());
+      using (Form f = new Form { Text = "Cliente - Remote Desktop - RustDesk" }) {
+        f.Show(); Application.DoEvents();
+        Assert.Equal(1, Janelas.Sessoes());
+      }
+    }
+  }
+}
