@@ -194,9 +194,14 @@ namespace RalriLor.Servidor
             MemoryStream m = new MemoryStream();
             using (ZipArchive z = new ZipArchive(m, ZipArchiveMode.Create, true))
                 foreach (string arquivo in Directory.GetFiles(pasta))
-                    using (Stream e = z.CreateEntry(Path.GetFileName(arquivo)).Open())
+                {
+                    // A data do arquivo, e não a hora, deixa o zip igual a cada pedido.
+                    ZipArchiveEntry e = z.CreateEntry(Path.GetFileName(arquivo));
+                    e.LastWriteTime = File.GetLastWriteTime(arquivo);
+                    using (Stream para = e.Open())
                     using (FileStream f = File.OpenRead(arquivo))
-                        f.CopyTo(e);
+                        f.CopyTo(para);
+                }
             return m.ToArray();
         }
 
