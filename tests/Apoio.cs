@@ -43,12 +43,10 @@ namespace Testes {
       ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + argumentos) { UseShellExecute = false };
       if (windir != null) psi.EnvironmentVariables["windir"] = windir;
       using (Process p = Process.Start(psi)) {
-        Assert(p.WaitForExit(60000), exe + " não terminou");
+        if (!p.WaitForExit(60000)) throw new TimeoutException(exe + " não terminou");
         return p.ExitCode;
       }
     }
-
-    static void Assert(bool condicao, string texto) { if (!condicao) throw new Exception(texto); }
 
     public static int PortaLivre() {
       TcpListener t = new TcpListener(IPAddress.Loopback, 0);
