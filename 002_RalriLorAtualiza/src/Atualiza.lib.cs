@@ -806,6 +806,7 @@ namespace RalriLor.Atualiza
                                 a.Processo = p;
                                 return a;
                             }
+                            if (p != null) p.Dispose();
                         }
                         a.Recusada = nova;
                         a.Motivo = ruim;

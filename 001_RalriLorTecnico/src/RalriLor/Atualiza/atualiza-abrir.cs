@@ -84,6 +84,7 @@ namespace RalriLor.Atualiza
                                 ab.Versao = nova; ab.Processo = p;
                                 return ab;
                             }
+                            if (p != null) p.Dispose();
                         }
                         ab.Recusada = nova; ab.Motivo = motivo;
                         e.Nova = ""; e.Tentativas = 0;   // De novo nunca: precisa de versão nova.
