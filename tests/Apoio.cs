@@ -29,9 +29,9 @@ namespace Testes {
     public static string Pacote(string versao, string exe = null, RSACryptoServiceProvider chave = null, string produto = "desk-atende", string pasta = null) {
       pasta = pasta ?? Pasta();
       Directory.CreateDirectory(pasta);
-      File.Copy(exe ?? DeskAtende, Path.Combine(pasta, Publicacao.Programa), true);
-      Manifesto m = new Manifesto { Produto = produto, Versao = versao };
       string arquivo = Path.Combine(pasta, Publicacao.Programa);
+      File.Copy(exe ?? DeskAtende, arquivo, true);
+      Manifesto m = new Manifesto { Produto = produto, Versao = versao };
       m.Arquivos.Add(new Arquivo { Nome = Publicacao.Programa, Tamanho = new FileInfo(arquivo).Length, Sha256 = RalriLor.Atualiza.Pacote.Sha256(arquivo) });
       byte[] texto = m.Gravar();
       File.WriteAllBytes(Path.Combine(pasta, RalriLor.Atualiza.Pacote.ArqManifesto), texto);

@@ -30,7 +30,7 @@ namespace RalriLorTecnico {
   static class Programa {
     [STAThread]
     static int Main(string[] args) {
-      if (Environment.GetEnvironmentVariable("CYLARIA_SERVIDOR") != null) Nucleo.Servidor = Environment.GetEnvironmentVariable("CYLARIA_SERVIDOR");
+      Nucleo.Servidor = Environment.GetEnvironmentVariable("CYLARIA_SERVIDOR") ?? Nucleo.Servidor;
       // Only the first argument picks the mode, compared case-insensitively; with no arguments the
       // string is empty and control falls through to the dialog.
       string a = args.Length > 0 ? args[0].ToLowerInvariant() : "";
