@@ -174,7 +174,7 @@ namespace RalriLorTecnico {
 
       Controls.AddRange(new Control[] { marca, ouro, comLogin, comConvite, comCodigo,
         painelCodigo, painelLogin, painelConvite, instalar, saida });
-      ActiveControl = codigoInicial != "" ? (Control)instalar : (Control)usuario;
+      ActiveControl = codigoInicial != "" ? (Control)instalar : usuario;
       // Closing is refused while ocupado is set, so the window stays open while the worker still
       // calls BeginInvoke on it.
       FormClosing += delegate(object s, FormClosingEventArgs a) { if (ocupado) a.Cancel = true; };
@@ -272,10 +272,9 @@ namespace RalriLorTecnico {
             Mostrar("Gravando a sua senha...");
             conta = Nucleo.PrimeiroAcesso(usu, conv, segredo, out local);
             Mostrar("Senha definida para " + conta.Usuario + ".");
-            Conta feita = conta;
             // Fills the login panel with the new credentials and switches to login mode, so if the
             // install below fails the form is left ready to log in with the new password.
-            BeginInvoke(new Action(delegate { usuario.Text = feita.Usuario; senha.Text = feita.Senha; comLogin.Checked = true; }));
+            BeginInvoke(new Action(delegate { usuario.Text = conta.Usuario; senha.Text = conta.Senha; comLogin.Checked = true; }));
             // When first access returns no install code, one is fetched by logging in with the new
             // credentials.
             if (local == "") local = Nucleo.CodigoPorLogin(conta.Usuario, conta.Senha, false);
@@ -284,13 +283,12 @@ namespace RalriLorTecnico {
             conta = Nucleo.Entrar(usu, segredo, cel, out local);
             if (conta.Usuario != usu) Mostrar("Conta encontrada: " + conta.Usuario + ".");
           }
-          Nucleo.Instalar(local, new Func<int, bool, bool>(Perguntar), new Action<string>(Mostrar), conta, null, null);
+          Nucleo.Instalar(local, Perguntar, Mostrar, conta, null, null);
           terminou = true;
         } catch (Exception e) { Mostrar("ERRO: " + e.Message); }
-        bool ok = terminou;
         // On failure the form is unlocked for another attempt; on success it stays locked and only
         // the password boxes are cleared; the phone code is cleared in both cases.
-        BeginInvoke(new Action(delegate { ocupado = false; celular.Text = ""; if (!ok) { Travar(false); } else { senha.Text = nova.Text = repita.Text = ""; } }));
+        BeginInvoke(new Action(delegate { ocupado = false; celular.Text = ""; if (!terminou) { Travar(false); } else { senha.Text = nova.Text = repita.Text = ""; } }));
       });
       // Apartment state must be set before Start, since it cannot be changed once the thread is
       // running.
