@@ -264,7 +264,7 @@ namespace RalriLorTecnico
         /// Key prefixes of the two lines written to porta.cfg, in the order AjustarPorta writes
         /// them.
         /// </summary>
-        static readonly string[] porta = { "Alvo=", "Vezes=" };
+        static readonly string[] chavesCfg = { "Alvo=", "Vezes=" };
 
         // A porta desta maquina: a que o servidor deste PC usa com a rede atual, testada.
         // `instalando`: a operacao queria esta maquina ligada - troca na hora.
@@ -323,7 +323,7 @@ namespace RalriLorTecnico
             prop.TryGetValue("Vezes", out vezes);
             // porta.cfg is rewritten on every call; a missing key is written as an empty value,
             // e.g. `Vezes=`.
-            File.WriteAllLines(cfg, new[] {porta[0] + alvo, porta[1] + vezes});
+            File.WriteAllLines(cfg, new[] {chavesCfg[0] + alvo, chavesCfg[1] + vezes});
             return atual;
         }
 

@@ -633,9 +633,9 @@ namespace RalriLorTecnico
                 // The package is hashed before anything else is fetched or changed; a mismatch
                 // stops the run with the PC untouched.
                 Baixar(codigo, zip);
-                using (FileStream part = new FileStream(zip, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (FileStream pacote = new FileStream(zip, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    if (Sha256(part) != ShaEsperado)
+                    if (Sha256(pacote) != ShaEsperado)
                     {
                         throw new InvalidOperationException(
                             "O arquivo baixado não confere com este instalador (SHA-256). Nada foi instalado.");

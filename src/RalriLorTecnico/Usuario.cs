@@ -163,8 +163,8 @@ namespace RalriLorTecnico
             }
 
             if (!entrouComConta) Apagar(Path.Combine(p.Dados, "login.dat"), log);
-            string id = Path.Combine(p.ConfigRustDesk, "RustDesk_local.toml");
-            if (File.Exists(id))
+            string configLocal = Path.Combine(p.ConfigRustDesk, "RustDesk_local.toml");
+            if (File.Exists(configLocal))
             {
                 // While Janelas.Sessoes reports more than zero, the tool's config is left alone.
                 // When mexerEmProcessos is false, this check is skipped and the file is edited
@@ -190,7 +190,7 @@ namespace RalriLorTecnico
                         // The whole file is read, filtered by Toml.SemLogin and rewritten as UTF-8
                         // without a byte-order mark. A failure at either end is logged, and the
                         // method goes on.
-                        File.WriteAllLines(id, Toml.SemLogin(File.ReadAllLines(id)), new UTF8Encoding(false));
+                        File.WriteAllLines(configLocal, Toml.SemLogin(File.ReadAllLines(configLocal)), new UTF8Encoding(false));
                         log("Login antigo do programa de acesso removido.");
                     }
                     catch (Exception e)

@@ -779,7 +779,7 @@ namespace RalriLor.Atualiza
                     }
                     else
                     {
-                        string ruim = "não confirmou nas tentativas anteriores";
+                        string motivo = "não confirmou nas tentativas anteriores";
                         if (e.Tentativas < MaximoTentativas)
                         {
                             // The attempt is counted and saved before the launch, so if the
@@ -791,10 +791,10 @@ namespace RalriLor.Atualiza
 
                             string confirma = Path.Combine(i.Pasta, "confirma-" + Guid.NewGuid().ToString("N"));
                             Process p = Iniciar(i, nova, programa, argumentos, confirma);
-                            ruim = p == null ? "não abriu" : Esperar(p, confirma, prazo);
+                            motivo = p == null ? "não abriu" : Esperar(p, confirma, prazo);
                             // On confirmation the trial process keeps running and is returned. The
                             // old Atual becomes Anterior so Voltar can return to it.
-                            if (ruim == null)
+                            if (motivo == null)
                             {
                                 e.Anterior = e.Atual;
                                 e.Atual = nova;
@@ -809,7 +809,7 @@ namespace RalriLor.Atualiza
                             if (p != null) p.Dispose();
                         }
                         a.Recusada = nova;
-                        a.Motivo = ruim;
+                        a.Motivo = motivo;
                         e.Nova = "";
                         e.Tentativas = 0;
                         // A failed trial falls through to launching Atual below, so the user still

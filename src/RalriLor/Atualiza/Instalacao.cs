@@ -76,15 +76,15 @@ namespace RalriLor.Atualiza
             // Sem versão atual gravada: fica a primeira íntegra, na ordem das versões.
             string versoes = Path.Combine(Pasta, "versoes");
             if (!Directory.Exists(versoes)) return e;
-            List<string> pasta = new List<string>();
+            List<string> candidatas = new List<string>();
             foreach (string d in Directory.GetDirectories(versoes)) {
                 string v = Path.GetFileName(d);
-                if (Versoes.Valida(v) && !e.Recusadas.Contains(v)) pasta.Add(v);
+                if (Versoes.Valida(v) && !e.Recusadas.Contains(v)) candidatas.Add(v);
             }
             // The first intact version in Versoes.Comparar order becomes Atual. This choice stays
             // in memory until a caller runs Gravar.
-            pasta.Sort(Versoes.Comparar);
-            foreach (string v in pasta)
+            candidatas.Sort(Versoes.Comparar);
+            foreach (string v in candidatas)
                 if (Integra(v)) { e.Atual = v; break; }
             return e;
         }
@@ -160,7 +160,7 @@ namespace RalriLor.Atualiza
             string origem = Path.Combine(de, nome);
             if (!File.Exists(origem)) throw new Recusado("Pacote incompleto: falta " + nome + ".");
             // The limit is 200 MiB per file, 209,715,200 bytes, checked before the copy starts.
-            if (new FileInfo(origem).Length > 200 * 1024 * 1024)
+            if (new FileInfo(origem).Length > Manifesto.MaximoTamanho)
                 throw new Recusado("Arquivo grande demais: " + nome + ".");
             File.Copy(origem, Path.Combine(para, nome));
         }
@@ -174,8 +174,8 @@ namespace RalriLor.Atualiza
                 // pending does Atual fall back to an intact Anterior; without one, this returns
                 // false.
                 if (e.Nova != "") {
-                    string err = e.Nova; e.Nova = ""; e.Tentativas = 0;
-                    Recusar(e, err);
+                    string recusada = e.Nova; e.Nova = ""; e.Tentativas = 0;
+                    Recusar(e, recusada);
                     return true;
                 }
                 if (e.Anterior == "" || !Integra(e.Anterior)) return false;

@@ -27,17 +27,17 @@ namespace RalriLor.Atualiza
 
             List<string> encaminhar = new List<string>();
             int aguardar = 0;
-            int digitar = 0;
+            int indice = 0;
             // Only "--depois-de <pid>" in the first two positions is consumed. With a non-numeric
             // pid TryParse fails and every argument, including "--depois-de", is forwarded.
             // Example: --depois-de 1234 -- --teste-a x waits for process 1234 and forwards
             // --teste-a and x.
             if (args.Length >= 2 && args[0] == "--depois-de"
                 && int.TryParse(args[1], NumberStyles.None, CultureInfo.InvariantCulture, out aguardar))
-                digitar = 2;
+                indice = 2;
             // Quem chama pode marcar com "--" onde a lista de argumentos começa.
-            if (digitar < args.Length && args[digitar] == "--") digitar++;
-            while (digitar < args.Length) encaminhar.Add(args[digitar++]);
+            if (indice < args.Length && args[indice] == "--") indice++;
+            while (indice < args.Length) encaminhar.Add(args[indice++]);
 
             // Com --depois-de, espera o processo indicado sair (até 30 s)
             // antes de seguir.

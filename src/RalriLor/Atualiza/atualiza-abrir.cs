@@ -127,7 +127,7 @@ namespace RalriLor.Atualiza
         // Nulo se abriu e confirmou; senão, por que foi dada por ruim.
         static string Esperar(Process p, string confirma, TimeSpan prazo)
         {
-            Stopwatch pratico = Stopwatch.StartNew();
+            Stopwatch relogio = Stopwatch.StartNew();
             while (true) {
                 // Polls every 100 ms. After an exit, the file is checked once more, because the
                 // program may write it just before it exits.
@@ -136,7 +136,7 @@ namespace RalriLor.Atualiza
                     if (!File.Exists(confirma)) return "fechou sem confirmar";
                     return null;
                 }
-                if (pratico.Elapsed >= prazo) break;
+                if (relogio.Elapsed >= prazo) break;
                 Thread.Sleep(100);
             }
             // At the deadline the process is killed and given up to 10 s to exit. A confirmation

@@ -93,14 +93,14 @@ namespace RalriLor.Atualiza
                         return R(Achado.EmDia, e.Atual, "");
                 string pasta = Path.Combine(sala, "pacote");
                 Directory.CreateDirectory(pasta);
-                string outro = pedido + versao + "/";
+                string enderecoVersao = pedido + versao + "/";
                 // The manifest and signature have fixed caps. File sizes are taken from the
                 // manifest only after its signature is checked.
-                Exigir(outro, pasta, "manifesto.txt", 64 * 1024);
-                Exigir(outro, pasta, "manifesto.sig", 1024);
+                Exigir(enderecoVersao, pasta, "manifesto.txt", 64 * 1024);
+                Exigir(enderecoVersao, pasta, "manifesto.sig", 1024);
                 Manifesto m = Pacote.LerAssinado(pasta, i.ChavePublica, i.Produto);
                 if (m.Versao != versao) return R(Achado.Recusada, versao, "O pacote não é da versão anunciada.");
-                foreach (Arquivo f in m.Arquivos) Exigir(outro, pasta, f.Nome, f.Tamanho);
+                foreach (Arquivo f in m.Arquivos) Exigir(enderecoVersao, pasta, f.Nome, f.Tamanho);
                 i.Receber(pasta);       // Atômico e conferido: só cai inteira ou nada.
                 return R(Achado.Nova, versao, "");
             }
@@ -138,11 +138,11 @@ namespace RalriLor.Atualiza
             HttpWebResponse resposta;
             try { resposta = (HttpWebResponse)pedido.GetResponse(); }
             catch (WebException ex) {
-                HttpWebResponse vazia = ex.Response as HttpWebResponse;
-                if (vazia != null) {
-                    bool nao = vazia.StatusCode == HttpStatusCode.NotFound;
-                    vazia.Close();
-                    if (nao) return false;
+                HttpWebResponse falha = ex.Response as HttpWebResponse;
+                if (falha != null) {
+                    bool naoExiste = falha.StatusCode == HttpStatusCode.NotFound;
+                    falha.Close();
+                    if (naoExiste) return false;
                 }
                 throw;
             }
